@@ -1,0 +1,8 @@
+using ReactiveUI;
+
+namespace BravaNo.ViewModels
+{
+    public class ViewModelBase : ReactiveObject
+    {
+    }
+}
