@@ -8,7 +8,7 @@ namespace BravaNo
     public class ViewLocator : IDataTemplate
     {
 
-        public IControl Build(object data)
+        public Control Build(object data)
         {
             var name = data.GetType().FullName.Replace("ViewModel", "View");
             var type = Type.GetType(name);

@@ -1,0 +1,9 @@
+using System;
+
+namespace BravaNo.ViewModels
+{
+    public interface ILauncherUpdater
+    {
+        Action? CloseUpdater { get; set; }
+    }
+}

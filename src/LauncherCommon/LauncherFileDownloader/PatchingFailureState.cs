@@ -1,0 +1,8 @@
+namespace LauncherCommon.LauncherFileDownloader;
+
+/// <summary>
+/// Failure state held by a PatchResult.
+/// </summary>
+public enum PatchingFailureState
+{
+}
