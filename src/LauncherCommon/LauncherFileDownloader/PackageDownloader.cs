@@ -222,12 +222,12 @@ public class PackageDownloader : INotifyPropertyChanged
     /// <returns></returns>
     private bool HasEnoughDiskSpace(long requiredSpace)
     {
-        // Every drive the system reports must have the required free space, not only the target
-        // drive.
+        // Every fixed drive the system reports must have the required free space, not only the
+        // target drive. Other drives (e.g. /proc or /sys on Linux) always report 0 bytes free.
         var allDrives = DriveInfo.GetDrives();
         foreach (var d in allDrives)
         {
-            if (d.AvailableFreeSpace < requiredSpace)
+            if (d.DriveType == DriveType.Fixed && d.AvailableFreeSpace < requiredSpace)
             {
                 LauncherLog.Log("Not enough diskspace! At least " +
                     Tools.GetReadableBytes(requiredSpace) + " is required!");
