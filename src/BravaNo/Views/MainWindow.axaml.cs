@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
 using BravaNo.ViewModels;
 
 namespace BravaNo.Views
@@ -18,7 +19,7 @@ namespace BravaNo.Views
             switch (DataContext)
             {
                 case ILauncherUpdater updaterWindow:
-                    updaterWindow.CloseUpdater += () => { this.Close(); };
+                    updaterWindow.CloseUpdater += () => { Dispatcher.UIThread.Post(() => this.Close()); };
                     break;
             }
         }
