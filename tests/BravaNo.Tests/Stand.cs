@@ -119,7 +119,7 @@ internal static class Stand
     /// Starts the app host in a window (DISPLAY) and waits for it to close by itself.
     /// Returns UpdaterLog.txt.
     /// </summary>
-    public static string RunUpdater(string folder, int timeoutSeconds = 90)
+    public static string RunUpdater(string folder, int timeoutSeconds = 60)
     {
         var output = new StringBuilder();
         var start = new ProcessStartInfo(Path.Combine(folder, "BravaNo"))
