@@ -133,7 +133,8 @@ public static class LauncherUtils
         int f = str.IndexOf(s, StringComparison.OrdinalIgnoreCase) + 1;
         int t = str.IndexOf(e, f, StringComparison.OrdinalIgnoreCase);
 
-        if (f == -1 || t == -1)
+        // f is 0 only when s is not in the name.
+        if (f == 0 || t == -1)
         {
             return new Version("0.0.0");
         }
