@@ -63,4 +63,90 @@ public class PackageDownloaderTests
         Assert.Equal(PackageState.WrongHashCode, downloader.Package!.State);
         Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
+
+    [Fact]
+    public async Task LatestVersionSkipsFoldersAndPatchesAndComparesByNumber()
+    {
+        string prefix = NewPrefix();
+        foreach (string name in new[] { "BranoroLauncher-linux_1.9.0.zip", "BranoroLauncher-linux_1.10.0.zip", "Patches/BranoroLauncher-linux_9.0.0.zip" })
+        {
+            await Stand.Put(prefix + name, new byte[1]);
+        }
+        string onlyFolder = NewPrefix();
+        await Stand.Put(onlyFolder + "BranoroLauncher-linux_9.0.0/", Array.Empty<byte>());
+
+        var latest = await PackageDownloader.GetLatestVersion(Stand.Bucket, Stand.Region, prefix);
+
+        Assert.Equal(prefix + "BranoroLauncher-linux_1.10.0.zip", latest?.Key);
+        Assert.Null(await PackageDownloader.GetLatestVersion(Stand.Bucket, Stand.Region, onlyFolder));
+        Assert.Null(await PackageDownloader.GetLatestVersion(Stand.Bucket, Stand.Region, NewPrefix()));
+    }
+
+    [Fact]
+    public async Task PausedDownloadResumesInANewDownloaderAndCanBeDeleted()
+    {
+        string key = NewPrefix() + "BranoroLauncher-linux_1.0.0.zip";
+        byte[] remote = RandomNumberGenerator.GetBytes(128 << 20);
+        await Stand.Put(key, remote);
+        string path = NewDownloadPath();
+        var downloader = new PackageDownloader();
+        var pause = new TaskCompletionSource<bool>();
+        downloader.PropertyChanged += (_, _) =>
+        {
+            var package = downloader.Package;
+            if (package != null)
+            {
+                // Paused at the first progress report, while the transfer runs. The SDK reports
+                // progress on other threads.
+                package.PropertyChanged += (_, e) =>
+                {
+                    if (e.PropertyName == nameof(DownloadPackage.PercentDownloaded) && package.PercentDownloaded < 100)
+                    {
+                        lock (pause)
+                        {
+                            if (!pause.Task.IsCompleted)
+                            {
+                                pause.SetResult(downloader.PauseDownload());
+                            }
+                        }
+                    }
+                };
+            }
+        };
+
+        Assert.False(await downloader.DownloadFile(key, path, Stand.Bucket, Stand.Region));
+        Assert.True(await pause.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(PackageState.DownloadPaused, JsonSerializer.Deserialize<DownloadPackage>(File.ReadAllText(path + ".pkg"))!.State);
+        Assert.InRange(new FileInfo(path).Length, 1, remote.Length - 1);
+
+        Assert.True(await new PackageDownloader(path).DownloadFile(key, path, Stand.Bucket, Stand.Region));
+        Assert.True(remote.AsSpan().SequenceEqual(File.ReadAllBytes(path)));
+
+        downloader.DeleteDownloadPackage();
+        Assert.False(File.Exists(path));
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
+    }
+
+    [Fact]
+    public async Task PatchFilesAreThePatchKeysUnderThePrefix()
+    {
+        string prefix = NewPrefix();
+        foreach (string name in new[] { "patch_1.0.0_1.1.0.zip", "BranoroLauncher-linux_1.2.0.zip", "patch_1.1.0_1.2.0.zip" })
+        {
+            await Stand.Put(prefix + name, new byte[1]);
+        }
+
+        var patches = await new PackageDownloader().GetPatchFilesInfoFromAws(prefix, Stand.Bucket, Stand.Region);
+
+        Assert.Equal(new[] { prefix + "patch_1.0.0_1.1.0.zip", prefix + "patch_1.1.0_1.2.0.zip" }, patches!.Select(p => p.Key));
+    }
+
+    [Fact]
+    public void ProgressTextsShowReadableBytes()
+    {
+        Assert.Equal("1.50 KB remaining", new DownloadPackage { PackageSize = 2048, BytesDownloadedLastSession = 512 }.RemainingDownload);
+        Assert.Equal("1.50 MB remaining", new DownloadPackage { PackageSize = 3 << 19 }.RemainingDownload);
+        Assert.Equal("512 B remaining", new DownloadPackage { PackageSize = 512 }.RemainingDownload);
+        Assert.Equal("0 B/s", new DownloadPackage().DownloadSpeed);
+    }
 }
