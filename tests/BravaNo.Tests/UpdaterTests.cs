@@ -12,6 +12,9 @@ public class UpdaterTests
     {
         await Stand.SetLauncherPackages(("1.1.0", Stand.Zip(("old.txt", new byte[1]))), ("1.2.0", Stand.LauncherZip()));
         string folder = Stand.CopyUpdater();
+        // An installed native launcher, which reads as 0.0.0 and which the package overwrites.
+        Directory.CreateDirectory(Path.Combine(folder, "Launcher"));
+        File.Copy("/bin/true", Path.Combine(folder, "Launcher", "BranoroLauncher.exe"));
 
         string log = Stand.RunUpdater(folder);
 
