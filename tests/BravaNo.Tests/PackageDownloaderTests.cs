@@ -21,7 +21,7 @@ public class PackageDownloaderTests
     {
         string key = NewPrefix() + "BranoroLauncher-linux_1.0.0.zip";
         byte[] remote = RandomNumberGenerator.GetBytes(64 * 1024);
-        await Stand.Put(key, remote);
+        string remoteETag = await Stand.Put(key, remote);
         string path = NewDownloadPath();
         // Zeros, unlike the object's first half, so a resume that fetched them again would show.
         byte[] local = new byte[remote.Length / 2];
@@ -31,7 +31,7 @@ public class PackageDownloaderTests
             PackageName = key,
             PackageFilePath = path,
             State = PackageState.Downloading,
-            ETag = etag ?? (await Stand.Head(key)).ETag,
+            ETag = etag ?? remoteETag,
             PackageSize = remote.Length,
         };
         File.WriteAllText(path + ".pkg", JsonSerializer.Serialize(package));

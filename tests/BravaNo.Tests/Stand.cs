@@ -31,17 +31,14 @@ internal static class Stand
     private static string ObjectUrl(string key) =>
         $"{Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL_S3")}/{Bucket}/{key}";
 
-    public static async Task Put(string key, byte[] data)
+    /// <summary>
+    /// Puts an object with a plain anonymous HTTP PUT; returns its ETag.
+    /// </summary>
+    public static async Task<string> Put(string key, byte[] data)
     {
         using var response = await Http.PutAsync(ObjectUrl(key), new ByteArrayContent(data));
         response.EnsureSuccessStatusCode();
-    }
-
-    public static async Task<S3Object> Head(string key)
-    {
-        using var client = new AmazonS3Client(new AnonymousAWSCredentials(), Region);
-        var list = await client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = Bucket, Prefix = key });
-        return list.S3Objects.Single(o => o.Key == key);
+        return response.Headers.ETag!.Tag;
     }
 
     /// <summary>
