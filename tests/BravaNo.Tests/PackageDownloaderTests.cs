@@ -11,6 +11,19 @@ public class PackageDownloaderTests
 {
     private static string NewPrefix() => $"tests/{Guid.NewGuid()}/";
 
+    /// <summary>
+    /// Puts one-byte objects with the given names under a new prefix; returns the prefix.
+    /// </summary>
+    private static async Task<string> PutUnderNewPrefix(params string[] names)
+    {
+        string prefix = NewPrefix();
+        foreach (string name in names)
+        {
+            await Stand.Put(prefix + name, new byte[1]);
+        }
+        return prefix;
+    }
+
     private static string NewDownloadPath() =>
         Path.Combine(Directory.CreateTempSubdirectory("bravano-download-").FullName, "launcherUpdate");
 
@@ -67,11 +80,7 @@ public class PackageDownloaderTests
     [Fact]
     public async Task LatestVersionSkipsFoldersAndPatchesAndComparesByNumber()
     {
-        string prefix = NewPrefix();
-        foreach (string name in new[] { "BranoroLauncher-linux_1.9.0.zip", "BranoroLauncher-linux_1.10.0.zip", "Patches/BranoroLauncher-linux_9.0.0.zip" })
-        {
-            await Stand.Put(prefix + name, new byte[1]);
-        }
+        string prefix = await PutUnderNewPrefix("BranoroLauncher-linux_1.9.0.zip", "BranoroLauncher-linux_1.10.0.zip", "Patches/BranoroLauncher-linux_9.0.0.zip");
         string onlyFolder = NewPrefix();
         await Stand.Put(onlyFolder + "BranoroLauncher-linux_9.0.0/", Array.Empty<byte>());
 
@@ -130,11 +139,7 @@ public class PackageDownloaderTests
     [Fact]
     public async Task PatchFilesAreThePatchKeysUnderThePrefix()
     {
-        string prefix = NewPrefix();
-        foreach (string name in new[] { "patch_1.0.0_1.1.0.zip", "BranoroLauncher-linux_1.2.0.zip", "patch_1.1.0_1.2.0.zip" })
-        {
-            await Stand.Put(prefix + name, new byte[1]);
-        }
+        string prefix = await PutUnderNewPrefix("patch_1.0.0_1.1.0.zip", "BranoroLauncher-linux_1.2.0.zip", "patch_1.1.0_1.2.0.zip");
 
         var patches = await new PackageDownloader().GetPatchFilesInfoFromAws(prefix, Stand.Bucket, Stand.Region);
 
