@@ -17,10 +17,8 @@ public class PackageDownloaderTests
     private static async Task<string> PutUnderNewPrefix(params string[] names)
     {
         string prefix = NewPrefix();
-        foreach (string name in names)
-        {
-            await Stand.Put(prefix + name, new byte[1]);
-        }
+        // Many at a time: one request at a time waits on the loopback's delayed ACK, about 40 ms each.
+        await Parallel.ForEachAsync(names, new ParallelOptions { MaxDegreeOfParallelism = 50 }, async (name, _) => await Stand.Put(prefix + name, new byte[1]));
         return prefix;
     }
 
@@ -87,6 +85,9 @@ public class PackageDownloaderTests
         var latest = await PackageDownloader.GetLatestVersion(Stand.Bucket, Stand.Region, prefix);
 
         Assert.Equal(prefix + "BranoroLauncher-linux_1.10.0.zip", latest?.Key);
+        // More keys than one listing holds (1000): the highest is on the second page.
+        string many = await PutUnderNewPrefix(Enumerable.Range(0, 1000).Select(i => $"BranoroLauncher-linux_1.0.{i}.zip").Append("BranoroLauncher-linux_2.0.0.zip").ToArray());
+        Assert.Equal(many + "BranoroLauncher-linux_2.0.0.zip", (await PackageDownloader.GetLatestVersion(Stand.Bucket, Stand.Region, many))?.Key);
         Assert.Null(await PackageDownloader.GetLatestVersion(Stand.Bucket, Stand.Region, onlyFolder));
         Assert.Null(await PackageDownloader.GetLatestVersion(Stand.Bucket, Stand.Region, NewPrefix()));
     }

@@ -80,9 +80,8 @@ public class PackageDownloader : INotifyPropertyChanged
         ListObjectsV2Request request = new()
         {
             BucketName = bucketName,
-            // If the number of S3Objects is not within the MaxKeys limit, continuation nextToken must be used to read all data
-            // This is currently not done by design. The Launcher is stopping if to many objects are detected and needs to be adjusted accordingly
-            // otherwise the latest version cannot be detected.
+            // A response holds at most MaxKeys objects; the rest are read page by page with the
+            // continuation token.
             // Related Code which needs to be considered: LauncherCleaner, GameData
             MaxKeys = 1000,
             Prefix = prefix
@@ -93,35 +92,40 @@ public class PackageDownloader : INotifyPropertyChanged
         {
             LauncherLog.Log($"Connecting to AWS...", true);
 
-            var response = await client.ListObjectsV2Async(request);
-
-            LauncherLog.Log($"Applications found:", true);
-
-            // See theoretical limitation above
-            if (response.S3Objects.Count > request.MaxKeys)
-            {
-                LauncherLog.ErrorLog($"WARNING! The number of objects is within the MaxKeys limit of {request.MaxKeys} for the Response. Launcher stops here!");
-            }
-
+            ListObjectsV2Response response;
             // Starts empty so that the first qualifying key is always accepted by IsVersionHigher.
             string curvers = "";
-            // Search though each game config and find the versions in the config name
-            foreach (S3Object obj in response.S3Objects)
+            do
             {
-                // Folder marker keys and anything under the patch folder are never version
-                // candidates.
-                if (!(obj.Key.EndsWith("/") || obj.Key.Contains(LauncherGlobals.LAUNCHER_PATCH_FOLDERNAME)))
+                response = await client.ListObjectsV2Async(request);
+
+                LauncherLog.Log($"Applications found:", true);
+
+                // A page holds at most MaxKeys objects, so this never fires now that every page is
+                // read.
+                if (response.S3Objects.Count > request.MaxKeys)
                 {
-                    LauncherLog.Log(obj.Key, true);
-                    // Test if object is higher than downloaded version
-                    if (LauncherUtils.IsVersionHigher(curvers, obj.Key))
+                    LauncherLog.ErrorLog($"WARNING! The number of objects is within the MaxKeys limit of {request.MaxKeys} for the Response. Launcher stops here!");
+                }
+
+                // Search though each game config and find the versions in the config name
+                foreach (S3Object obj in response.S3Objects)
+                {
+                    // Folder marker keys and anything under the patch folder are never version
+                    // candidates.
+                    if (!(obj.Key.EndsWith("/") || obj.Key.Contains(LauncherGlobals.LAUNCHER_PATCH_FOLDERNAME)))
                     {
-                        curvers = obj.Key;
-                        latestVersion = obj;
+                        LauncherLog.Log(obj.Key, true);
+                        // Test if object is higher than downloaded version
+                        if (LauncherUtils.IsVersionHigher(curvers, obj.Key))
+                        {
+                            curvers = obj.Key;
+                            latestVersion = obj;
+                        }
                     }
                 }
-            }
-            request.ContinuationToken = response.NextContinuationToken;
+                request.ContinuationToken = response.NextContinuationToken;
+            } while (response.IsTruncated);
         }
         catch (AmazonS3Exception amazonS3Exception)
         {
