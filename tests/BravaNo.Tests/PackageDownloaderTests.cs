@@ -65,13 +65,17 @@ public class PackageDownloaderTests
     [Fact]
     public async Task ResumeOfAChangedObjectIsRefused()
     {
-        var (key, _, _, path) = await Interrupted(etag: "\"0123456789abcdef0123456789abcdef\"");
+        var (key, remote, local, path) = await Interrupted(etag: "\"0123456789abcdef0123456789abcdef\"");
         var downloader = new PackageDownloader(path);
 
-        // The first step of DownloadFile: read the .pkg and validate it against the object.
-        await downloader.CanDownloadFileWithSize(key, path, Stand.Bucket, Stand.Region);
+        Assert.False(await downloader.DownloadFile(key, path, Stand.Bucket, Stand.Region));
 
         Assert.Equal(PackageState.WrongHashCode, downloader.Package!.State);
+        Assert.Equal(DownloadStates.OtherFailure, downloader.downloadState);
+        Assert.Equal(local, File.ReadAllBytes(path));
+        // Its .pkg is gone, so the next download starts anew.
+        Assert.True(await new PackageDownloader(path).DownloadFile(key, path, Stand.Bucket, Stand.Region));
+        Assert.Equal(remote, File.ReadAllBytes(path));
         Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
 

@@ -159,13 +159,11 @@ public class PackageDownloader : INotifyPropertyChanged
     public async Task<bool> DownloadFile(
         string keyName, string path, string bucketName, RegionEndpoint regionEndpoint)
     {
-        // Returns 0 when disk space is short. A failed validation is only logged inside and does
-        // not stop here.
+        // Returns 0 when the validation fails or disk space is short; downloadState tells which.
         long packageSize = await CanDownloadFileWithSize(keyName, path, bucketName, regionEndpoint);
 
         if (packageSize == 0) //GetPackageSize failed e.g. because of Errors or NoDiskspace
         {
-            downloadState = DownloadStates.NoDiscSpace;
             return false;
         }
         if (!await StartDownloadFromAws())
@@ -203,16 +201,17 @@ public class PackageDownloader : INotifyPropertyChanged
         Package.BucketName = bucketName;
         Package.RegionEndpoint = regionEndpoint;
 
-        // Failure is logged but not returned, so the size check below uses whatever PackageSize
-        // already holds.
         if (!await ValidateFileAtAws())
         {
             LauncherLog.ErrorLog(ErrorMessage);
+            downloadState = DownloadStates.OtherFailure;
+            return 0;
         }
         LauncherLog.Log(" Package Size on AWS " + Tools.GetReadableBytes(Package.PackageSize));
 
         if (!HasEnoughDiskSpace(Package.PackageSize))
         {
+            downloadState = DownloadStates.NoDiscSpace;
             return 0;
         }
 
@@ -320,6 +319,8 @@ public class PackageDownloader : INotifyPropertyChanged
                 if (package.ETag != Package.ETag) //The file on AWS has changed
                 {
                     Package.State = PackageState.WrongHashCode;
+                    // Without its .pkg the next download starts anew and overwrites the partial file.
+                    DeletePkgFile();
                     throw new Exception("File HashCode missmatch! Remove and start new download");
                 }
             }
