@@ -209,7 +209,7 @@ public class PackageDownloader : INotifyPropertyChanged
         }
         LauncherLog.Log(" Package Size on AWS " + Tools.GetReadableBytes(Package.PackageSize));
 
-        if (!HasEnoughDiskSpace(Package.PackageSize))
+        if (!HasEnoughDiskSpace(Package.PackageSize, Package.PackageFilePath))
         {
             downloadState = DownloadStates.NoDiscSpace;
             return 0;
@@ -222,20 +222,17 @@ public class PackageDownloader : INotifyPropertyChanged
     /// Check if have enough diskspaces for the package
     /// </summary>
     /// <param name="requiredSpace"></param>
+    /// <param name="path">The file that the package is written to.</param>
     /// <returns></returns>
-    private bool HasEnoughDiskSpace(long requiredSpace)
+    private bool HasEnoughDiskSpace(long requiredSpace, string path)
     {
-        // Every fixed drive the system reports must have the required free space, not only the
-        // target drive. Other drives (e.g. /proc or /sys on Linux) always report 0 bytes free.
-        var allDrives = DriveInfo.GetDrives();
-        foreach (var d in allDrives)
+        // Only the drive that holds the package's folder must have the required free space.
+        var drive = new DriveInfo(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        if (drive.AvailableFreeSpace < requiredSpace)
         {
-            if (d.DriveType == DriveType.Fixed && d.AvailableFreeSpace < requiredSpace)
-            {
-                LauncherLog.Log("Not enough diskspace! At least " +
-                    Tools.GetReadableBytes(requiredSpace) + " is required!");
-                return false;
-            }
+            LauncherLog.Log("Not enough diskspace! At least " +
+                Tools.GetReadableBytes(requiredSpace) + " is required!");
+            return false;
         }
         return true;
     }
