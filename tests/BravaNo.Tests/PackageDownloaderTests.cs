@@ -59,6 +59,12 @@ public class PackageDownloaderTests
         Assert.True(downloaded);
         Assert.Equal(local.Concat(remote.Skip(local.Length)), File.ReadAllBytes(path));
         Assert.False(File.Exists(path + ".pkg"));
+
+        // A .pkg cut short by an interrupted write: the download starts anew.
+        File.WriteAllBytes(path, local);
+        File.WriteAllText(path + ".pkg", "{\"PackageName\":");
+        Assert.True(await new PackageDownloader(path).DownloadFile(key, path, Stand.Bucket, Stand.Region));
+        Assert.Equal(remote, File.ReadAllBytes(path));
         Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
 

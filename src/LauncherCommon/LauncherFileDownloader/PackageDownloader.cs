@@ -532,8 +532,14 @@ public class PackageDownloader : INotifyPropertyChanged
         }
 
         DownloadPackage? pkg = null;
-        // Malformed JSON throws here, because only the read above is caught.
-        pkg = JsonSerializer.Deserialize<DownloadPackage>(jsonString);
+        try
+        {
+            pkg = JsonSerializer.Deserialize<DownloadPackage>(jsonString);
+        }
+        catch (JsonException) // truncated or malformed, e.g. by an interrupted write: start anew
+        {
+            return null;
+        }
         if (pkg != null)
         {
             CheckDownloadedData(pkg);
