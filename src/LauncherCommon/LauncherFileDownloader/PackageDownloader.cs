@@ -76,7 +76,7 @@ public class PackageDownloader : INotifyPropertyChanged
         var credentials = new AnonymousAWSCredentials();
 #pragma warning restore CA1416
         // Anonymous credentials, so the bucket must allow public listing and reads.
-        AmazonS3Client client = new(credentials, endpoint);
+        using AmazonS3Client client = new(credentials, endpoint);
         ListObjectsV2Request request = new()
         {
             BucketName = bucketName,
@@ -244,7 +244,7 @@ public class PackageDownloader : INotifyPropertyChanged
 #pragma warning disable CA1416
             var credentials = new AnonymousAWSCredentials();
 #pragma warning restore CA1416
-            AmazonS3Client client = new(credentials, regionEndpoint);
+            using AmazonS3Client client = new(credentials, regionEndpoint);
             ListObjectsV2Request file = new()
             {
                 BucketName = bucketName,
@@ -284,7 +284,7 @@ public class PackageDownloader : INotifyPropertyChanged
 #pragma warning disable CA1416
             var credentials = new AnonymousAWSCredentials();
 #pragma warning restore CA1416
-            AmazonS3Client client = new(credentials, Package.RegionEndpoint);
+            using AmazonS3Client client = new(credentials, Package.RegionEndpoint);
             ListObjectsV2Request request = new()
             {
                 BucketName = Package.BucketName,
@@ -358,7 +358,7 @@ public class PackageDownloader : INotifyPropertyChanged
 #pragma warning disable CA1416
         var credentials = new AnonymousAWSCredentials();
 #pragma warning restore CA1416
-        AmazonS3Client client = new(credentials, Package.RegionEndpoint);
+        using AmazonS3Client client = new(credentials, Package.RegionEndpoint);
         GetObjectResponse? objectResponse = null;
 
         try
