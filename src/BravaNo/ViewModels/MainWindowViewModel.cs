@@ -262,7 +262,7 @@ namespace BravaNo.ViewModels
             int tries = 0;
             bool hasInternet = false;
             bool hasAWSConnection = false;
-            while (!hasInternet && tries < _updateRetries)
+            while (!(hasInternet && hasAWSConnection) && tries < _updateRetries)
             {
                 await RetryIn(5);
                 hasInternet = await CheckInternetConnection();
