@@ -94,7 +94,11 @@ namespace BravaNo.ViewModels
 
             LauncherUtils.GetLauncherVersions(_updaterPath, _launcherPath);
 
-            UpdateLauncher();
+            UpdateLauncher().ContinueWith(t =>
+            {
+                LauncherLog.ErrorLog("Update failed: " + t.Exception);
+                ShutDown(1);
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public bool IsCheckingForUpdates
@@ -180,6 +184,7 @@ namespace BravaNo.ViewModels
                     {
                         LauncherLog.Log("Download Failed! Not Enough Disc Space");
                         await ShutdownIn(5);
+                        return;
                     }
                     if (!await CheckConnections())
                     {
