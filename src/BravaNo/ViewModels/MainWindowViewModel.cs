@@ -284,7 +284,7 @@ namespace BravaNo.ViewModels
         {
             try
             {
-                AmazonS3Client client = new AmazonS3Client(new AnonymousAWSCredentials(), _regionEndpoint);
+                using AmazonS3Client client = new AmazonS3Client(new AnonymousAWSCredentials(), _regionEndpoint);
                 ListObjectsV2Request request = new ListObjectsV2Request()
                 {
                     BucketName = "branoro-assets",
@@ -309,14 +309,14 @@ namespace BravaNo.ViewModels
             bool result = false;
             try
             {
-                Ping myPing = new Ping();
+                using Ping myPing = new Ping();
                 String host = "google.com";
                 String host2 = "partner-game.example";
                 byte[] buffer = new byte[32];
                 int timeout = 1000;
                 PingOptions pingOptions = new PingOptions();
-                PingReply googleReply = myPing.Send(host, timeout, buffer, pingOptions);
-                PingReply secondReply = myPing.Send(host2, timeout, buffer, pingOptions);
+                PingReply googleReply = await myPing.SendPingAsync(host, timeout, buffer, pingOptions);
+                PingReply secondReply = await myPing.SendPingAsync(host2, timeout, buffer, pingOptions);
                 result =  googleReply.Status == IPStatus.Success || secondReply.Status == IPStatus.Success;
             }
             catch (Exception e)
