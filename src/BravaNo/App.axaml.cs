@@ -27,6 +27,8 @@ namespace BravaNo
                 {
                     DataContext = new MainWindowViewModel()
                 };
+                // The updater's ShutDown sets Environment.ExitCode; closing the window would exit with 0.
+                desktop.Exit += (_, e) => e.ApplicationExitCode = System.Environment.ExitCode;
             }
 
             base.OnFrameworkInitializationCompleted();

@@ -436,6 +436,7 @@ namespace BravaNo.ViewModels
         private void ShutDown(int exitCode)
         {
             LauncherLog.Log("Shuting Down - ExitCode: " + exitCode);
+            Environment.ExitCode = exitCode;
             CloseUpdater?.Invoke();
         }
 
