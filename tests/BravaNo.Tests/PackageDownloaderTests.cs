@@ -17,7 +17,7 @@ public class PackageDownloaderTests
     private static async Task<string> PutUnderNewPrefix(params string[] names)
     {
         string prefix = NewPrefix();
-        // Many at a time: one request at a time waits on the loopback's delayed ACK, about 40 ms each.
+        // Many at a time: one at a time, each request takes about 40 ms here.
         await Parallel.ForEachAsync(names, new ParallelOptions { MaxDegreeOfParallelism = 50 }, async (name, _) => await Stand.Put(prefix + name, new byte[1]));
         return prefix;
     }

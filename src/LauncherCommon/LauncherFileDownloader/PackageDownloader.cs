@@ -101,8 +101,8 @@ public class PackageDownloader : INotifyPropertyChanged
 
                 LauncherLog.Log($"Applications found:", true);
 
-                // A page holds at most MaxKeys objects, so this never fires now that every page is
-                // read.
+                // A page never holds more than MaxKeys objects, so this never fires; the loop reads
+                // every page.
                 if (response.S3Objects.Count > request.MaxKeys)
                 {
                     LauncherLog.ErrorLog($"WARNING! The number of objects is within the MaxKeys limit of {request.MaxKeys} for the Response. Launcher stops here!");
