@@ -25,7 +25,7 @@ namespace BravaNo.ViewModels
         private readonly string _updaterPath;
         private readonly string _downloadPath;
         private PackageDownloader _downloader;
-        private readonly RegionEndpoint _regionEndpoint = RegionEndpoint.GetBySystemName("us-east-1");
+        private readonly RegionEndpoint _regionEndpoint = RegionEndpoint.GetBySystemName(LauncherGlobals.LAUNCHER_REGION_ENDPOINT);
         private int _updateRetries = 3;
 
         public string CountDownText { get => _countDownText; set => this.RaiseAndSetIfChanged(ref _countDownText, value); }
@@ -90,7 +90,7 @@ namespace BravaNo.ViewModels
         {
             _updaterPath = Environment.ProcessPath!;
             _downloadPath = Path.Combine(Path.GetDirectoryName(_updaterPath)!, "launcherUpdate");
-            _launcherPath = Path.Combine(Path.GetDirectoryName(_updaterPath)!, "Launcher", "BranoroLauncher.exe");
+            _launcherPath = Path.Combine(Path.GetDirectoryName(_updaterPath)!, "Launcher", LauncherGlobals.LAUNCHER_EXE);
 
             LauncherUtils.GetLauncherVersions(_updaterPath, _launcherPath);
 
@@ -155,7 +155,7 @@ namespace BravaNo.ViewModels
 
         private async Task UpdateLauncher()
         {
-            var latestVersion = await PackageDownloader.GetLatestVersion("branoro-assets", _regionEndpoint, "branoro-launcher/production/BranoroLauncher-");
+            var latestVersion = await PackageDownloader.GetLatestVersion(LauncherGlobals.LAUNCHER_BUCKETNAME, _regionEndpoint, LauncherGlobals.LAUNCHER_PREFIX);
             LauncherLog.Initialize("UpdaterLog.txt",true);
             LauncherLog.Log("Starting updater");
 
@@ -169,7 +169,7 @@ namespace BravaNo.ViewModels
                     await ShutdownIn(5);
                     return;
                 }
-                latestVersion = await PackageDownloader.GetLatestVersion("branoro-assets", _regionEndpoint, "branoro-launcher/production/BranoroLauncher-");
+                latestVersion = await PackageDownloader.GetLatestVersion(LauncherGlobals.LAUNCHER_BUCKETNAME, _regionEndpoint, LauncherGlobals.LAUNCHER_PREFIX);
             }
 
             LauncherLog.Log($"Get version from string: {latestVersion.Key}");
@@ -241,7 +241,7 @@ namespace BravaNo.ViewModels
         {
             State = UpdateState.Downloading;
             Downloader = new PackageDownloader(_downloadPath);
-            bool downloadStatus = await Downloader.DownloadFile(packageName, _downloadPath, "branoro-assets", _regionEndpoint);
+            bool downloadStatus = await Downloader.DownloadFile(packageName, _downloadPath, LauncherGlobals.LAUNCHER_BUCKETNAME, _regionEndpoint);
            
             switch(Downloader.downloadState)
             {
@@ -287,7 +287,7 @@ namespace BravaNo.ViewModels
                 using AmazonS3Client client = new AmazonS3Client(new AnonymousAWSCredentials(), _regionEndpoint);
                 ListObjectsV2Request request = new ListObjectsV2Request()
                 {
-                    BucketName = "branoro-assets",
+                    BucketName = LauncherGlobals.LAUNCHER_BUCKETNAME,
                 };
 
                 var result = await client.ListObjectsV2Async(request);

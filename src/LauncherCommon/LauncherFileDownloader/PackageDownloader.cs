@@ -253,8 +253,8 @@ public class PackageDownloader : INotifyPropertyChanged
 
             var result = await client.ListObjectsV2Async(file);
 
-            // Matches "patch_" anywhere in the key, the same text as PATCHFILENAME_IDENTIFIER.
-            return (result.S3Objects.Where(x => x.Key.Contains("patch_")).ToList());
+            // Matches the identifier anywhere in the key.
+            return result.S3Objects.Where(x => x.Key.Contains(LauncherGlobals.PATCHFILENAME_IDENTIFIER)).ToList();
         }
         catch (Exception e)
         {
