@@ -42,18 +42,18 @@ public static class LauncherGlobals
 
     public static bool IsUsingEncryption()
     {
-        return _useDecryption;
+        return _useEncryption;
     }
 
-    public static void UseEncryption(bool useDecryption)
+    public static void UseEncryption(bool useEncryption)
     {
-        _useDecryption = useDecryption;
+        _useEncryption = useEncryption;
     }
 
     /// <summary>
     /// Defaults to true, so encryption stays on until UseEncryption(false) is called.
     /// </summary>
-    private static bool _useDecryption = true;
+    private static bool _useEncryption = true;
 
     /// <summary>
     /// These stay at 0.0.0 until GetLauncherVersions reads a file version, so any parsed version
