@@ -245,13 +245,13 @@ public class PackageDownloader : INotifyPropertyChanged
             var credentials = new AnonymousAWSCredentials();
 #pragma warning restore CA1416
             using AmazonS3Client client = new(credentials, regionEndpoint);
-            ListObjectsV2Request file = new()
+            ListObjectsV2Request request = new()
             {
                 BucketName = bucketName,
                 Prefix = keyName
             };
 
-            var result = await client.ListObjectsV2Async(file);
+            var result = await client.ListObjectsV2Async(request);
 
             // Matches the identifier anywhere in the key.
             return result.S3Objects.Where(x => x.Key.Contains(LauncherGlobals.PATCHFILENAME_IDENTIFIER)).ToList();
